@@ -333,4 +333,68 @@ namespace EvsaTia {
             } catch { }
         }
     }
+
+    // Nastavenia konektora: riadky "kľúč=hodnota" v Paths.SettingsFile.
+    internal static class Settings {
+        public static Dictionary<string, string> Load() {
+            var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            if (File.Exists(Paths.SettingsFile))
+                foreach (var l in File.ReadAllLines(Paths.SettingsFile, Encoding.UTF8)) {
+                    int i = l.IndexOf('=');
+                    if (i > 0) d[l.Substring(0, i).Trim()] = l.Substring(i + 1).Trim();
+                }
+            return d;
+        }
+        public static void Save(Dictionary<string, string> settings) {
+            var sb = new StringBuilder();
+            foreach (var kv in settings) sb.AppendLine(kv.Key + "=" + kv.Value);
+            File.WriteAllText(Paths.SettingsFile, sb.ToString(), Encoding.UTF8);
+        }
+    }
+
+    internal static class Json {
+        static JavaScriptSerializer Serializer() { return new JavaScriptSerializer() { MaxJsonLength = int.MaxValue }; }
+        public static Dictionary<string, object> Parse(string text) {
+            return string.IsNullOrWhiteSpace(text) ? null : Serializer().DeserializeObject(text) as Dictionary<string, object>;
+        }
+        public static string Str(Dictionary<string, object> d, string k) {
+            object v;
+            return d != null && d.TryGetValue(k, out v) && v != null ? Convert.ToString(v, CultureInfo.InvariantCulture) : "";
+        }
+        public static long Num(Dictionary<string, object> d, string k, long def) {
+            object v;
+            if (d == null || !d.TryGetValue(k, out v) || v == null) return def;
+            try { return Convert.ToInt64(v, CultureInfo.InvariantCulture); } catch { return def; }
+        }
+        public static bool Bool(Dictionary<string, object> d, string k, bool def) {
+            object v;
+            if (d == null || !d.TryGetValue(k, out v) || v == null) return def;
+            if (v is bool b) return b;
+            bool r;
+            return bool.TryParse(Convert.ToString(v, CultureInfo.InvariantCulture), out r) ? r : def;
+        }
+        public static string Serialize(object o) { return Serializer().Serialize(o); }
+    }
+
+    // Tokeny a API kľúč šifrované pre aktuálneho používateľa (DPAPI).
+    internal static class Vault {
+        static readonly byte[] Entropy = Encoding.UTF8.GetBytes("EvsaTia.HeliosConnector");
+
+        static void Write(string path, string text) {
+            File.WriteAllBytes(path, ProtectedData.Protect(Encoding.UTF8.GetBytes(text), Entropy, DataProtectionScope.CurrentUser));
+        }
+        static string Read(string path) {
+            if (!File.Exists(path)) return null;
+            try { return Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy, DataProtectionScope.CurrentUser)); }
+            catch { return null; }
+        }
+        public static void SaveTokens(Dictionary<string, object> tokens) { Write(Paths.TokenFile, Json.Serialize(tokens)); }
+        public static Dictionary<string, object> LoadTokens() {
+            try { return Json.Parse(Read(Paths.TokenFile)); } catch { return null; }
+        }
+        public static void ClearTokens() { if (File.Exists(Paths.TokenFile)) File.Delete(Paths.TokenFile); }
+        public static void SaveKey(string key) { Write(Paths.KeyFile, key); }
+        public static string LoadKey() { return Read(Paths.KeyFile); }
+        public static bool HasKey() { return File.Exists(Paths.KeyFile); }
+    }
 }

@@ -37,6 +37,34 @@ namespace EvsaTia.Tests
             return d;
         }
 
+        // The window in API-key mode against the portal, with these pairings saved (so it opens on the overview).
+        private protected static MainForm Open(Portal portal, params Pairing[] pairings)
+        {
+            Settings.Save(new Dictionary<string, string> { { "Api", portal.Base }, { "Prefix", "/api/connector/v1" }, { "Mode", "apikey" } });
+            Vault.SaveKey(Portal.Key);
+            Pairing.SaveAll(new List<Pairing>(pairings));
+            var form = new MainForm();
+            form.Show();
+            return form;
+        }
+
+        private protected Pairing Pair(string id, int every = 30)
+        {
+            return new Pairing { SubjectId = id, SubjectName = "Subjekt " + id, ImportDir = Path.Combine(Root, "import", id), EveryMinutes = every };
+        }
+
+        private protected static void Pull(MainForm form)
+        {
+            Call(form, "PullNow");
+            WaitFor(() => !Get<bool>(form, "busy"));
+        }
+
+        protected static void Select(ListView list, int index)
+        {
+            list.SelectedItems.Clear();
+            list.Items[index].Selected = true;
+        }
+
         protected static T Get<T>(object o, string name)
         {
             return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);

@@ -78,7 +78,8 @@ namespace EvsaTia.Tests
 
         protected static void Click(Control c)
         {
-            Call(c, "OnClick", EventArgs.Empty);
+            if (c is LinkLabel link) Call(c, "OnLinkClicked", new LinkLabelLinkClickedEventArgs(link.Links[0]));
+            else Call(c, "OnClick", EventArgs.Empty);
         }
 
         protected static T Find<T>(Control parent, string text) where T : Control

@@ -110,7 +110,7 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(body)
 
     def body(self):
-        raw = self.rfile.read(int(self.headers.get("Content-Length") or 0)).decode("utf-8")
+        raw = self.raw.decode("utf-8")
         if "json" in (self.headers.get("Content-Type") or ""):
             return json.loads(raw or "{}")
         return {k: v[0] for k, v in parse_qs(raw).items()}
@@ -123,6 +123,7 @@ class Handler(BaseHTTPRequestHandler):
 
     def route(self, method):
         url = urlsplit(self.path)
+        self.raw = self.rfile.read(int(self.headers.get("Content-Length") or 0))
         try:
             with lock:
                 self.dispatch(method, url.path, {k: v[0] for k, v in parse_qs(url.query).items()})

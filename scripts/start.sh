@@ -9,6 +9,7 @@ unset XDG_CONFIG_HOME
 export EVSATIA_HOME="${EVSATIA_HOME:-$HOME/.evsatia-home}"
 export PATH="$repo/stubs:$HOME/.dotnet/tools:$PATH" HOME="$EVSATIA_HOME"
 mkdir -p "$HOME/.config/Elnoza/HeliosConnector" "$HOME/Desktop"
+rm -f "$HOME/portal.port"
 python3 stubs/elnoza/server.py --port 0 --data stubs/elnoza/data.json > "$HOME/portal.port" &
 portal=$!
 trap 'kill $portal 2>/dev/null' EXIT
@@ -18,6 +19,9 @@ settings="$HOME/.config/Elnoza/HeliosConnector/settings.txt"
 { grep -viE '^(Api|Auth|Disc)=' "$settings" 2>/dev/null || true
   echo "Api=$base"; echo "Auth=$base/connector/omega"; echo "Disc=$base/.well-known/openid-configuration"; } > "$settings.new"
 mv "$settings.new" "$settings"
+# The engine's config (written by the window) follows the stand-in's new port too.
+config="$HOME/.config/Elnoza/HeliosConnector/config.psd1"
+[ ! -f "$config" ] || sed -i "s|^    ApiBase = .*|    ApiBase = '$base'|" "$config"
 echo "Portal stand-in: $base (API key demo-api-kluc-2026)"
 if [ -n "${DISPLAY:-}" ]; then mono src/bin/Debug/net48/EvsaTia.exe "$@"
 else xvfb-run -a -s '-screen 0 1024x768x24' mono src/bin/Debug/net48/EvsaTia.exe "$@"; fi

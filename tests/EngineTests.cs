@@ -10,12 +10,8 @@ using Xunit;
 namespace EvsaTia.Tests
 {
     // The engine (bridge.ps1 + helios.psm1 through powershell.exe) and the batch actions of the overview.
-    public class EngineTests : Fresh
+    public class EngineTests : WithPortal
     {
-        readonly Portal portal = new Portal();
-
-        public override void Dispose() { portal.Dispose(); base.Dispose(); }
-
         static ListView Batches(MainForm form) { return Get<ListView>(form, "lvBatches"); }
         static string Info(MainForm form) { return Get<InfoBox>(form, "infoOverview").Text; }
         string Dir(string id) { return Path.Combine(Root, "import", id); }

@@ -8,12 +8,8 @@ using Xunit;
 namespace EvsaTia.Tests
 {
     // Automation (schtasks.exe stand-in), the overview's folder actions and diagnostics (explorer.exe stand-in).
-    public class HostTests : Fresh
+    public class HostTests : WithPortal
     {
-        readonly Portal portal = new Portal();
-
-        public override void Dispose() { portal.Dispose(); base.Dispose(); }
-
         static string Task() { return File.ReadAllText(Path.Combine(System.Environment.GetEnvironmentVariable("SCHTASKS_DIR"), "MellaTia.xml")); }
 
         void SaveStep3(MainForm form, string id, string name, int freqIndex)

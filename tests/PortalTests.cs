@@ -10,12 +10,8 @@ using Xunit;
 namespace EvsaTia.Tests
 {
     // Subjects, sign-in (OAuth against the portal stand-in) and sign-out.
-    public class PortalTests : Fresh
+    public class PortalTests : WithPortal
     {
-        readonly Portal portal = new Portal();
-
-        public override void Dispose() { portal.Dispose(); base.Dispose(); }
-
         ListView SubjectsAfterContinue(MainForm form)
         {
             Call(form, "GoTo", 1);

@@ -122,6 +122,13 @@ namespace EvsaTia.Tests
         }
     }
 
+    public abstract class WithPortal : Fresh
+    {
+        protected readonly Portal portal = new Portal();
+
+        public override void Dispose() { portal.Dispose(); base.Dispose(); }
+    }
+
     // The portal stand-in (stubs/elnoza/server.py) on a free loopback port, with its own copy of the data file.
     public sealed class Portal : IDisposable
     {

@@ -17,6 +17,7 @@ function Initialize-Transfer([string]$Root, $Config, [string]$Token) {
     }
     $logs = Join-Path $Root 'logs'
     $script:LogFile = Join-Path $logs ('bridge_' + (Get-Date).ToString('yyyyMMdd') + '.log')
+    [System.IO.File]::AppendAllText($script:LogFile, '')
     Get-ChildItem -Path $logs -Filter 'bridge_*.log' | Sort-Object LastWriteTime -Descending |
         Select-Object -Skip ([Math]::Max(1, [int]$Config.KeepFiles)) | Remove-Item -Force -ErrorAction SilentlyContinue
 }

@@ -12,12 +12,12 @@ namespace EvsaTia.Tests
     {
         static string Task() { return File.ReadAllText(Path.Combine(System.Environment.GetEnvironmentVariable("SCHTASKS_DIR"), "MellaTia.xml")); }
 
-        void SaveStep3(MainForm form, string id, string name, int freqIndex)
+        void SaveStep3(MainForm form, string id, string name, int freqIndex, string folderOf = null)
         {
             var f = typeof(MainForm).GetField("chosen", BindingFlags.NonPublic | BindingFlags.Instance);
             f.SetValue(form, new Subject { Id = id, Name = name, Ico = "123" });
             Call(form, "GoTo", 3);
-            typeof(MainForm).GetField("importDir", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, Path.Combine(Root, "import", id));
+            typeof(MainForm).GetField("importDir", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, Path.Combine(Root, "import", folderOf ?? id));
             Get<ComboBox>(form, "cmbFreq").SelectedIndex = freqIndex;
             Call(form, "OnNext");
         }
@@ -38,11 +38,7 @@ namespace EvsaTia.Tests
                 Assert.True(Directory.Exists(Path.Combine(Root, "import", "sub-202")));
 
                 // The same folder for another subject is refused.
-                var f = typeof(MainForm).GetField("importDir", BindingFlags.NonPublic | BindingFlags.Instance);
-                typeof(MainForm).GetField("chosen", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, new Subject { Id = "x", Name = "X" });
-                Call(form, "GoTo", 3);
-                f.SetValue(form, Path.Combine(Root, "import", "sub-101"));
-                Call(form, "OnNext");
+                SaveStep3(form, "x", "X", 1, "sub-101");
                 Assert.Contains("už používa párovanie", Get<InfoBox>(form, "infoDir").Text);
                 Assert.Equal(2, Pairing.LoadAll().Count);
             }

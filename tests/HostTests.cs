@@ -17,6 +17,8 @@ namespace EvsaTia.Tests
             var f = typeof(MainForm).GetField("chosen", BindingFlags.NonPublic | BindingFlags.Instance);
             f.SetValue(form, new Subject { Id = id, Name = name, Ico = "123" });
             Call(form, "GoTo", 3);
+            var link = Get<LinkLabel>(form, "lnkChangeDir");   // "Zmeniť…" lies after the path, above its label
+            Assert.Same(link, Get<Panel>(form, "pStep3").GetChildAtPoint(new System.Drawing.Point(link.Left + link.Width / 2, link.Top + link.Height / 2)));
             typeof(MainForm).GetField("importDir", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, Path.Combine(Root, "import", folderOf ?? id));
             Get<ComboBox>(form, "cmbFreq").SelectedIndex = freqIndex;
             Call(form, "OnNext");

@@ -409,6 +409,7 @@ namespace EvsaTia
             lblImportDir.ForeColor = Brand.Ink;
             pStep3.Controls.Add(lblImportDir);
             lnkChangeDir = Link(pStep3, "Zmeniť…", 656, 99, delegate { ChangeImportDir(); });
+            lnkChangeDir.BringToFront();
             lblDirState = Small(pStep3, "", 28, 122);
 
             chkAttachments = new CheckBox();

@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Starts the connector as a user would: the portal stand-in on a free loopback port, settings.txt pointed at it,
+# Starts the connector as a user would: the portal stand-in on a loopback port, settings.txt pointed at it,
 # stubs/ first on PATH, its own HOME (EVSATIA_HOME, default ~/.evsatia-home) and a display (Xvfb when there is none).
 set -euo pipefail
 cd "$(dirname "$0")/.."
@@ -9,8 +9,10 @@ unset XDG_CONFIG_HOME
 export EVSATIA_HOME="${EVSATIA_HOME:-$HOME/.evsatia-home}"
 export PATH="$repo/stubs:$HOME/.dotnet/tools:$PATH" HOME="$EVSATIA_HOME"
 mkdir -p "$HOME/.config/Elnoza/HeliosConnector" "$HOME/Desktop"
+# The stand-in keeps its batches and tokens in this home, and its last port while free (saved tokens name it).
+last=$(head -1 "$HOME/portal.port" 2>/dev/null || echo 0)
 rm -f "$HOME/portal.port"
-python3 stubs/elnoza/server.py --port 0 --data stubs/elnoza/data.json > "$HOME/portal.port" &
+python3 stubs/elnoza/server.py --port "${last:-0}" --data stubs/elnoza/data.json --state "$HOME/portal-state.json" > "$HOME/portal.port" &
 portal=$!
 trap 'kill $portal 2>/dev/null' EXIT
 while [ ! -s "$HOME/portal.port" ]; do sleep 0.2; done

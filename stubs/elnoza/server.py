@@ -1,12 +1,13 @@
 #!/usr/bin/env python3
 """Stand-in for the elnoza.si portal: the connector API, its OAuth server and a stand-in sign-in page.
 
-python3 server.py --port N --data FILE   (127.0.0.1; port 0 = a free one, printed when ready)
+python3 server.py --port N --data FILE [--state FILE]   (127.0.0.1; port 0 or a taken one = a free one, printed when ready)
 
 The data file is the portal's side (accounts, API keys, subjects with members and posted documents); it is
-re-read whenever a batch is made. Batches, transfer marks and tokens live in memory.
+re-read whenever a batch is made. Batches, sequence numbers, transfer marks and tokens live in memory and, with
+--state, in that file too: read at start, written after each change. Sign-in codes stay in memory only.
 """
-import argparse, base64, hashlib, io, json, secrets, threading, time, zipfile
+import argparse, base64, hashlib, io, json, os, secrets, threading, time, zipfile
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlencode, urlsplit
 
@@ -17,6 +18,7 @@ batches = {}       # batchId -> batch (with "subjectId", "docs": {entryId: versi
 sequences = {}     # subjectId -> last sequence
 transferred = {}   # subjectId -> {entryId: version}
 codes, access, refresh = {}, {}, {}   # OAuth: code -> grant, access token -> (account, expiry), refresh token -> account
+KEPT = ("batches", "sequences", "transferred", "access", "refresh")   # what --state keeps
 
 
 class Fail(Exception):
@@ -27,6 +29,25 @@ class Fail(Exception):
 def load():
     with open(ARGS.data, encoding="utf-8") as f:
         return json.load(f)
+
+
+def save():
+    if ARGS.state:
+        state = {name: globals()[name] for name in KEPT}
+        state["batches"] = {k: dict(b, file=b["file"] and base64.b64encode(b["file"]).decode()) for k, b in batches.items()}
+        with open(ARGS.state + ".tmp", "w", encoding="utf-8") as f:
+            json.dump(state, f, ensure_ascii=False)
+        os.replace(ARGS.state + ".tmp", ARGS.state)
+
+
+def restore():
+    if ARGS.state and os.path.exists(ARGS.state):
+        with open(ARGS.state, encoding="utf-8") as f:
+            state = json.load(f)
+        for b in state["batches"].values():
+            b["file"] = b["file"] and base64.b64decode(b["file"])
+        for name in KEPT:
+            globals()[name].update(state[name])
 
 
 def public(b):
@@ -127,6 +148,8 @@ class Handler(BaseHTTPRequestHandler):
         try:
             with lock:
                 self.dispatch(method, url.path, {k: v[0] for k, v in parse_qs(url.query).items()})
+                if method == "POST":
+                    save()
         except Fail as f:
             self.send(f.status, f.body)
 
@@ -230,7 +253,12 @@ if __name__ == "__main__":
     p = argparse.ArgumentParser()
     p.add_argument("--port", type=int, default=0)
     p.add_argument("--data", required=True)
+    p.add_argument("--state")
     ARGS = p.parse_args()
-    srv = ThreadingHTTPServer(("127.0.0.1", ARGS.port), Handler)
+    restore()
+    try:
+        srv = ThreadingHTTPServer(("127.0.0.1", ARGS.port), Handler)
+    except OSError:
+        srv = ThreadingHTTPServer(("127.0.0.1", 0), Handler)
     print(srv.server_address[1], flush=True)
     srv.serve_forever()

@@ -67,7 +67,8 @@ namespace EvsaTia {
                 + "&code_challenge=" + challenge + "&code_challenge_method=S256";
 
             log("Otváram prehliadač na prihlásenie…");
-            Process.Start(new ProcessStartInfo(authUrl) { UseShellExecute = true });
+            try { Process.Start(new ProcessStartInfo(authUrl) { UseShellExecute = true }); }
+            catch { try { listener.Stop(); } catch { } throw; }
 
             string code = null, err = null;
             var done = new ManualResetEvent(false);
@@ -130,6 +131,7 @@ namespace EvsaTia {
             using (var tokenLock = new Mutex(false, TokenMutexName)) {
                 bool locked = false;
                 try { locked = tokenLock.WaitOne(30000); } catch (AbandonedMutexException) { locked = true; }
+                if (!locked) throw new TimeoutException("Prihlásenie práve obnovuje iný proces konektora. Skúste to znova o chvíľu.");
                 try {
                     // Iný proces mohol medzitým token obnoviť a rotovať refresh_token — preto sa
                     // berie najnovší stav z Vaultu.

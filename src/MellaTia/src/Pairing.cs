@@ -277,7 +277,7 @@ namespace EvsaTia {
             Dictionary<string, object> raw;
             try { raw = ReadCurrent(); }
             catch (BatchRecordGoneException) { return false; }
-            catch { raw = new Dictionary<string, object>(Raw); }
+            catch (IOException) { raw = new Dictionary<string, object>(Raw); } // nečitateľný alebo cudzí záznam sa neprepisuje
             raw["closedAs"] = closedAs;
             raw["closedAt"] = UtcNow();
             try { WriteAtomic(raw); }

@@ -427,13 +427,13 @@ namespace EvsaTia
             chkIncludeChanged.Checked = false;
             chkIncludeChanged.CheckedChanged += (s, e) => UpdateSummary();
             pStep3.Controls.Add(chkIncludeChanged);
-            var chCache = new Label();
-            chCache.Text = "Bez tejto voľby sa doklady zmenené po prenose len zobrazia v paneli Účtovanie vo elnoza.si a účtovník rozhodne, či ich preniesť znova.";
-            chCache.AutoSize = false;
-            chCache.SetBounds(46, 196, 706, 32);
-            chCache.Font = new System.Drawing.Font("Segoe UI", 9f);
-            chCache.ForeColor = Brand.Muted;
-            pStep3.Controls.Add(chCache);
+            var changedNote = new Label();
+            changedNote.Text = "Bez tejto voľby sa doklady zmenené po prenose len zobrazia v paneli Účtovanie vo elnoza.si a účtovník rozhodne, či ich preniesť znova.";
+            changedNote.AutoSize = false;
+            changedNote.SetBounds(46, 196, 706, 32);
+            changedNote.Font = new System.Drawing.Font("Segoe UI", 9f);
+            changedNote.ForeColor = Brand.Muted;
+            pStep3.Controls.Add(changedNote);
 
             Small(pStep3, "Frekvencia prenosu", 28, 236);
             cmbFreq = new ComboBox();

@@ -164,9 +164,9 @@ namespace EvsaTia {
         public static void RevokeBestEffort(Dictionary<string, object> tok) {
             // Revoke ide na endpoint servera, ktorý tokeny vydal.
             try {
-                var rt = Json.Str(tok, "revoke_endpoint");
-                if (rt.Length > 0 && Json.Str(tok, "refresh_token").Length > 0) {
-                    Http.PostForm(rt, new Dictionary<string, string> {
+                var revokeEndpoint = Json.Str(tok, "revoke_endpoint");
+                if (revokeEndpoint.Length > 0 && Json.Str(tok, "refresh_token").Length > 0) {
+                    Http.PostForm(revokeEndpoint, new Dictionary<string, string> {
                         { "token", Json.Str(tok, "refresh_token") }, { "token_type_hint", "refresh_token" }, { "client_id", Json.Str(tok, "client_id") }
                     });
                 }

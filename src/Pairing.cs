@@ -137,10 +137,10 @@ namespace EvsaTia {
         public string Sbornik = "", CisloDokladu = "";
 
         public string Label {
-            get { var owner = Sbornik.Length > 0 || CisloDokladu.Length > 0 ? Sbornik + "/" + CisloDokladu : "";
-                  if (DocumentNumber.Length > 0) owner += (owner.Length > 0 ? "  " : "") + DocumentNumber;
-                  if (DocumentKind.Length > 0) owner += "  (" + DocumentKind + ")";
-                  return owner.Length > 0 ? owner : EntryId; }
+            get { var label = Sbornik.Length > 0 || CisloDokladu.Length > 0 ? Sbornik + "/" + CisloDokladu : "";
+                  if (DocumentNumber.Length > 0) label += (label.Length > 0 ? "  " : "") + DocumentNumber;
+                  if (DocumentKind.Length > 0) label += "  (" + DocumentKind + ")";
+                  return label.Length > 0 ? label : EntryId; }
         }
     }
 

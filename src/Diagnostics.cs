@@ -497,7 +497,7 @@ namespace EvsaTia
                 foreach (string file in Newest(exports.ToArray(), ListingCap))
                 {
                     FileInfo info = new FileInfo(file);
-                    summary.AppendLine("        " + info.LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss") + "  " + info.Length.ToString().PadLeft(ListingCap) + "  " + info.Name);
+                    summary.AppendLine("        " + info.LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss") + "  " + info.Length.ToString().PadLeft(10) + "  " + info.Name);
                 }
                 Sub("Poznámky .INFO.txt", infos.Count + ", .CANCELLED.txt: " + cancelled.Count + ", zrušené súbory .ZRUSENE: " + Directory.GetFiles(dir, "*.ZRUSENE").Length);
                 string sub = "import/" + Regex.Replace(pairing.SubjectId ?? "", "[^A-Za-z0-9_-]", "_");

@@ -979,7 +979,7 @@ namespace EvsaTia
 
         int MinInterval()
         {
-            int m = 120;
+            int m = Pairing.MaxMinutes;
             foreach (var p in pairings)
                 if (p.EveryMinutes > 0 && p.EveryMinutes < m)
                     m = p.EveryMinutes;

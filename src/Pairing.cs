@@ -11,7 +11,7 @@ using System.Web.Script.Serialization;
 namespace EvsaTia {
     internal class Pairing {
         public string SubjectId, SubjectName, SubjectIco = "", ImportDir = "";
-        public int EveryMinutes = 30;
+        public int EveryMinutes = DefaultMinutes;
         public bool IncludeChanged = false;
         public bool Attachments = true;
 

@@ -1282,7 +1282,7 @@ namespace EvsaTia
                 }
                 infoOverview.Show(msg, col);
             }
-            finally { if (dlg != null) ((IDisposable)dlg).Dispose(); }
+            finally { if (dlg != null) dlg.Dispose(); }
         }
 
         void CancelBatch()
